@@ -100,7 +100,7 @@ namespace NeonDeployer
             BackColor = System.Drawing.Color.FromArgb(4, 3, 10);
             ForeColor = System.Drawing.Color.White;
 
-            Icon = LoadIcon(Path.Combine(Path.GetDirectoryName(htmlPath) ?? "", "icons", "icon.ico"));
+            Icon = LoadIcon(Path.Combine(serveRoot, "icons", "icon.ico"));
 
             webView = new WebView2();
             webView.Dock = DockStyle.Fill;
