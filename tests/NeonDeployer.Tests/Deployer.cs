@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
 
+[assembly: System.Runtime.Versioning.SupportedOSPlatform("linux")]
+
 namespace NeonDeployer.Tests;
 
 /// <summary>Starts the built window with mono the way stubs/host-process/run.sh does,
@@ -28,6 +30,16 @@ internal sealed class Deployer : IDisposable
         Directory.CreateDirectory(Path.Combine(Root, "tmp"));
         File.WriteAllText(Path.Combine(Root, "meta.json"),
             "{\"publisher\":\"" + Publisher + "\",\"productLine\":\"" + Product + "\",\"installDir\":\"\"}");
+    }
+
+    /// <summary>Puts an installed copy in the default per-user folder: an executable
+    /// script that writes the file "launched" in Root when it runs.</summary>
+    public void InstallCopy()
+    {
+        Directory.CreateDirectory(UserInstallDir);
+        string exe = Path.Combine(UserInstallDir, Product + ".exe");
+        File.WriteAllText(exe, "#!/bin/sh\ntouch '" + Path.Combine(Root, "launched") + "'\n");
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
     }
 
     public void Start(string html = "app/index.html")
