@@ -12,6 +12,7 @@ internal sealed class Deployer : IDisposable
 {
     public const string Publisher = "Test Publisher";
     public const string Product = "Test App";
+    private const int TimeoutSeconds = 30;
 
     public readonly string Root = Directory.CreateTempSubdirectory("neon-test-").FullName;
     public string Site => Path.Combine(Root, "site");
@@ -72,9 +73,9 @@ internal sealed class Deployer : IDisposable
     }
 
     /// <summary>Returns the first line printed that starts with the prefix, waiting for it.</summary>
-    public string WaitFor(string prefix, int seconds = 30)
+    public string WaitFor(string prefix)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        var deadline = DateTime.UtcNow.AddSeconds(TimeoutSeconds);
         string found;
         while ((found = seen.Find(line => line.StartsWith(prefix, StringComparison.Ordinal))) == null)
         {
@@ -89,16 +90,16 @@ internal sealed class Deployer : IDisposable
     }
 
     /// <summary>Every line printed so far, after a short wait for stragglers.</summary>
-    public List<string> Lines(int settleMilliseconds = 500)
+    public List<string> Lines()
     {
-        Thread.Sleep(settleMilliseconds);
+        Thread.Sleep(500);
         while (output.TryTake(out string line)) { seen.Add(line); }
         return seen;
     }
 
-    public static void WaitForFile(string path, int seconds = 30)
+    public static void WaitForFile(string path)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        var deadline = DateTime.UtcNow.AddSeconds(TimeoutSeconds);
         while (!File.Exists(path))
         {
             if (DateTime.UtcNow > deadline) { throw new TimeoutException("no file " + path); }
@@ -106,9 +107,9 @@ internal sealed class Deployer : IDisposable
         }
     }
 
-    public int WaitForExit(int seconds = 30)
+    public int WaitForExit()
     {
-        Assert.True(process.WaitForExit(seconds * 1000), "the window did not exit");
+        Assert.True(process.WaitForExit(TimeoutSeconds * 1000), "the window did not exit");
         return process.ExitCode;
     }
 
