@@ -44,6 +44,17 @@ public class BridgeTests
     }
 
     [Fact]
+    public void WithNoInstalledCopyAnUninstallGetsNoTarget()
+    {
+        using var deployer = new Deployer();
+        deployer.Start();
+        deployer.WaitFor("navigated ");
+        deployer.Send("{\"id\":\"u\",\"method\":\"startUninstall\",\"opts\":{\"installDir\":\"/somewhere/else\"}}");
+        Deployer.WaitForFile(Path.Combine(deployer.Ipc, "call.ready"));
+        Assert.Equal("", Call(deployer, "installdir"));
+    }
+
+    [Fact]
     public void RepliesAndEventsFromTheHostProcessReachThePageOnceEach()
     {
         using var deployer = new Deployer();

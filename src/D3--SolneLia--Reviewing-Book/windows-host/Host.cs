@@ -519,9 +519,9 @@ namespace NeonDeployer
                 if (method == "startUninstall")
                 {
                     string detected = DetectInstalledDir();
+                    opInstallDir = detected;
                     if (!string.IsNullOrEmpty(detected))
                     {
-                        opInstallDir = detected;
                         Log("uninstall target: " + detected);
                     }
                 }
