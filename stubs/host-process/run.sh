@@ -4,7 +4,7 @@
 # the window forwards with an ok reply, and starts the window on this folder's files.
 set -e
 here="$(cd "$(dirname "$0")" && pwd)"
-exe="$here/../../src/D3--SolneLia--Reviewing-Book/windows-host/bin/Debug/net48/NeonDeployer.exe"
+exe="$here/../../src/NeonDeployer/bin/Debug/net48/NeonDeployer.exe"
 if [ -n "$1" ]; then ipc="$1"; echo "IPC folder (given): $ipc" >&2
 else ipc="$(mktemp -d)"; echo "IPC folder (new): $ipc" >&2; fi
 mkdir -p "$ipc"
