@@ -92,19 +92,19 @@ namespace NeonDeployer
                 publisher, productName);
 
             Text = title;
-            ClientSize = new System.Drawing.Size(width, height);
+            ClientSize = new Size(width, height);
             StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
             MinimizeBox = false;
-            BackColor = System.Drawing.Color.FromArgb(4, 3, 10);
-            ForeColor = System.Drawing.Color.White;
+            BackColor = Color.FromArgb(4, 3, 10);
+            ForeColor = Color.White;
 
             Icon = LoadIcon(Path.Combine(serveRoot, "icons", "icon.ico"));
 
             webView = new WebView2();
             webView.Dock = DockStyle.Fill;
-            webView.DefaultBackgroundColor = System.Drawing.Color.FromArgb(4, 3, 10);
+            webView.DefaultBackgroundColor = Color.FromArgb(4, 3, 10);
             Controls.Add(webView);
 
             Shown += OnShown;
@@ -255,9 +255,6 @@ namespace NeonDeployer
 
         private string BuildInitScript()
         {
-            string userPath = userInstallDir;
-            string machinePath = machineInstallDir;
-
             StringBuilder js = new StringBuilder();
             js.Append("window.__neon_meta = window.__neon_meta || null;");
             js.Append("window.__neon_paths = window.__neon_paths || null;");
@@ -297,13 +294,13 @@ namespace NeonDeployer
             js.Append("  exit:            function(){  return window.__neon_call({ method:'exit',            opts:{} }); }");
             js.Append("};");
 
-            string pathsJson = "{\"user\":\"" + JsonEscape(userPath) + "\",\"machine\":\"" + JsonEscape(machinePath) + "\"}";
+            string pathsJson = "{\"user\":\"" + JsonEscape(userInstallDir) + "\",\"machine\":\"" + JsonEscape(machineInstallDir) + "\"}";
             js.Append("window.__neon_paths=" + pathsJson + ";");
 
             bool installedNow = false;
             try
             {
-                string[] candidates = { userPath, machinePath };
+                string[] candidates = { userInstallDir, machineInstallDir };
                 foreach (var candidate in candidates)
                 {
                     if (!string.IsNullOrEmpty(candidate)
@@ -340,8 +337,7 @@ namespace NeonDeployer
                 };
                 foreach (var root in roots)
                 {
-                    object val = Microsoft.Win32.Registry.GetValue(root, "InstallLocation", null);
-                    string p = val as string;
+                    string p = Registry.GetValue(root, "InstallLocation", null) as string;
                     if (!string.IsNullOrEmpty(p) && File.Exists(Path.Combine(p, productName + ".exe"))) { return p; }
                 }
             }
@@ -617,7 +613,7 @@ namespace NeonDeployer
 
         private static bool JsonBool(string json, string key)
         {
-            string v = (JsonRaw(json, key)).Trim();
+            string v = JsonRaw(json, key).Trim();
             return v == "true" || v == "1";
         }
 
