@@ -110,10 +110,10 @@ namespace NeonDeployer
             Shown += OnShown;
 
             // Polls the IPC directory for replies and events to forward to the page.
-            var watchdog = new System.Windows.Forms.Timer();
-            watchdog.Interval = 20;
-            watchdog.Tick += delegate { Pump(); };
-            watchdog.Start();
+            var pumpTimer = new System.Windows.Forms.Timer();
+            pumpTimer.Interval = 20;
+            pumpTimer.Tick += delegate { Pump(); };
+            pumpTimer.Start();
         }
 
         private void LoadMeta()
